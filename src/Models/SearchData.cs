@@ -1,0 +1,8 @@
+namespace ECMessenger.Core.Models;
+
+/// <summary>
+/// TruncatedTypes lists the transaction types whose results in Files were cut short.
+/// </summary>
+public sealed record SearchData(
+    IReadOnlyList<TransactionFile> Files,
+    IReadOnlyList<int> TruncatedTypes);
