@@ -4,8 +4,8 @@ namespace ECMessenger.Core.Models;
 /// Carries a machine-readable reason code and optionally the offending field, so callers can report
 /// which input failed and why.
 /// </summary>
-public sealed class ValidationException(string message, string reason = "validation", string? field = null) : Exception(message)
+public sealed class ValidationException(string message, string reason = "validation", string? error = null) : Exception(message)
 {
     public string Reason { get; } = reason;
-    public string? Field { get; } = field;
+    public string? Field { get; } = error;
 }

@@ -192,7 +192,7 @@ public static class MessengerService
                     {
                         throw new ShafafiyaException(ErrorCategory.Validation,
                             ErrorPrefix[type] + " - Shafafiya returned a transaction list that could not be parsed.",
-                            inner: ex);
+                            innerExceptionForLogging: ex);
                     }
                 }
                 // The first type that fails with no list ends the whole search. Files already

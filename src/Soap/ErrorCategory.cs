@@ -18,4 +18,51 @@ public enum ErrorCategory
     Http,
     Soap,
     Protocol,
+    Validation,
+}
+
+/// <summary>
+/// Sorts a transport failure into the layer where it occurred.
+/// </summary>
+public static class ErrorClassification
+{
+    /// <summary>
+    /// A cancellation counts as Cancelled only when the caller's own token fired; any other
+    /// cancellation is the call's timeout.
+    /// </summary>
+    public static ErrorCategory Classify(Exception error, CancellationToken caller)
+    {
+        if (error is OperationCanceledException or TimeoutException)
+            return caller.IsCancellationRequested ? ErrorCategory.Cancelled : ErrorCategory.Timeout;
+        var request = error as HttpRequestException;
+        var socket = Find<SocketException>(error);
+        if (request?.HttpRequestError == HttpRequestError.NameResolutionError ||
+            socket?.SocketErrorCode is SocketError.HostNotFound or SocketError.NoData or SocketError.TryAgain)
+            return ErrorCategory.Dns;
+        if (request?.HttpRequestError == HttpRequestError.SecureConnectionError || Find<AuthenticationException>(error) is not null)
+            return ErrorCategory.Tls;
+        return request?.StatusCode is not null ? ErrorCategory.Http : ErrorCategory.Tcp;
+    }
+
+    public static ShafafiyaException FromTransport(Exception error, CancellationToken caller, int? httpStatus = null)
+    {
+        var category = Classify(error, caller);
+        var message = category switch
+        {
+            ErrorCategory.Dns => "The Shafafiya host name could not be resolved.",
+            ErrorCategory.Tls => "The secure connection to Shafafiya could not be established.",
+            ErrorCategory.Timeout => "Shafafiya did not answer in time.",
+            ErrorCategory.Cancelled => "The request was cancelled.",
+            ErrorCategory.Http => $"Shafafiya answered HTTP {httpStatus}.",
+            _ => "Could not connect to Shafafiya.",
+        };
+        return new ShafafiyaException(category, message, httpStatus: httpStatus, innerExceptionForLogging: error);
+    }
+
+    private static T? Find<T>(Exception? error) where T : Exception
+    {
+        for (; error is not null; error = error.InnerException)
+            if (error is T found) return found;
+        return null;
+    }
 }
