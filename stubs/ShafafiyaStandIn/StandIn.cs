@@ -63,7 +63,7 @@ internal sealed class Service(Dictionary<string, (string Password, string Licens
 
     private readonly List<StoredFile> _files = [];
     private readonly Lock _lock = new();
-    public List<string> UsageReports { get; } = [];
+    public System.Collections.Concurrent.ConcurrentBag<string> UsageReports { get; } = [];
 
     private sealed class StoredFile
     {
