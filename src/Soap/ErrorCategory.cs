@@ -44,16 +44,20 @@ public static class ErrorClassification
         return request?.StatusCode is not null ? ErrorCategory.Http : ErrorCategory.Tcp;
     }
 
+    /// <summary>A failing HTTP status with no SOAP answer.</summary>
+    public static ShafafiyaException Http(int? httpStatus, Exception? error = null) =>
+        new(ErrorCategory.Http, $"Shafafiya answered HTTP {httpStatus}.", httpStatus: httpStatus, innerExceptionForLogging: error);
+
     public static ShafafiyaException FromTransport(Exception error, CancellationToken caller, int? httpStatus = null)
     {
         var category = Classify(error, caller);
+        if (category == ErrorCategory.Http) return Http(httpStatus, error);
         var message = category switch
         {
             ErrorCategory.Dns => "The Shafafiya host name could not be resolved.",
             ErrorCategory.Tls => "The secure connection to Shafafiya could not be established.",
             ErrorCategory.Timeout => "Shafafiya did not answer in time.",
             ErrorCategory.Cancelled => "The request was cancelled.",
-            ErrorCategory.Http => $"Shafafiya answered HTTP {httpStatus}.",
             _ => "Could not connect to Shafafiya.",
         };
         return new ShafafiyaException(category, message, httpStatus: httpStatus, innerExceptionForLogging: error);

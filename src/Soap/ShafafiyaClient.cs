@@ -113,7 +113,7 @@ public sealed class ShafafiyaClient(HttpClient http, Uri endpoint, ShafafiyaCred
             using var response = await http.GetAsync(new UriBuilder(endpoint) { Query = "WSDL" }.Uri, timer.Token);
             status = (int)response.StatusCode;
             if (!response.IsSuccessStatusCode)
-                throw new ShafafiyaException(ErrorCategory.Http, $"Shafafiya answered HTTP {status}.", httpStatus: status);
+                throw ErrorClassification.Http(status);
             var root = SafeXml.Load(await response.Content.ReadAsStringAsync(timer.Token)).Root;
             if (root?.Name.LocalName != "definitions")
                 throw new ShafafiyaException(ErrorCategory.Protocol, "The service description is not a WSDL document.", httpStatus: status);
@@ -177,8 +177,7 @@ public sealed class ShafafiyaClient(HttpClient http, Uri endpoint, ShafafiyaCred
             catch (ShafafiyaException exception) when (exception.Category == ErrorCategory.Protocol && !response.IsSuccessStatusCode)
             {
                 // A failing status with no SOAP answer is an HTTP error, not a protocol one.
-                throw new ShafafiyaException(ErrorCategory.Http, $"Shafafiya answered HTTP {status}.", httpStatus: status,
-                    innerExceptionForLogging: exception);
+                throw ErrorClassification.Http(status, exception);
             }
             if (!int.TryParse(Text(r, operation + "Result"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var code))
                 throw new ShafafiyaException(ErrorCategory.Protocol,
