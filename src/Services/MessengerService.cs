@@ -39,7 +39,7 @@ public static class MessengerService
     private static readonly Dictionary<int, int> DirectionForType = new()
     {
         [2] = 1,
-        [8] = -1,
+        [8] = 2,
         [16] = 1,
         [32] = 2
     };
