@@ -1,5 +1,3 @@
-using ECMessenger.Core.Models;
-
 namespace ECMessenger.Core.Config;
 
 public sealed class EndpointDefinition

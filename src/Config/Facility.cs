@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace ECMessenger.Core.Config;
 
 public sealed class Subscription

@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using ECMessenger.Core.Models;
-
 namespace ECMessenger.Core.Security;
 
 /// <summary>Result of starting a pairing.</summary>
