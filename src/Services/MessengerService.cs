@@ -38,10 +38,10 @@ public static class MessengerService
     /// </summary>
     private static readonly Dictionary<int, int> DirectionForType = new()
     {
-        [2] = 1,
-        [8] = 2,
-        [16] = 1,
-        [32] = 2
+        [RequestValidation.Submission] = 1,
+        [RequestValidation.RemittanceAdvice] = 2,
+        [RequestValidation.PriorRequest] = 1,
+        [RequestValidation.PriorAuthorization] = 2
     };
 
     /// <summary>
@@ -50,10 +50,10 @@ public static class MessengerService
     /// </summary>
     private static readonly Dictionary<int, string> ErrorPrefix = new()
     {
-        [2] = "Submission",
-        [8] = "RA",
-        [16] = "Prior Request",
-        [32] = "Prior Authorization"
+        [RequestValidation.Submission] = "Submission",
+        [RequestValidation.RemittanceAdvice] = "RA",
+        [RequestValidation.PriorRequest] = "Prior Request",
+        [RequestValidation.PriorAuthorization] = "Prior Authorization"
     };
 
     /// <summary>
@@ -147,7 +147,7 @@ public static class MessengerService
             DurationMs = watch.ElapsedMilliseconds,
             Data = new SubmitData(info, transactionId, report),
             Technical = client.Calls,
-            Reason = r.Code == -1 ? "login-failed" : null
+            Reason = r.Code == ReturnCodes.LoginFailed ? "login-failed" : null
         };
     }
 
@@ -208,7 +208,7 @@ public static class MessengerService
                     Message = ErrorPrefix[type] + " - " + msg,
                     DurationMs = watch.ElapsedMilliseconds,
                     Technical = client.Calls,
-                    Reason = r.Code == -1 ? "login-failed" : null
+                    Reason = r.Code == ReturnCodes.LoginFailed ? "login-failed" : null
                 };
             }
         }
@@ -334,7 +334,7 @@ public static class MessengerService
             DurationMs = watch.ElapsedMilliseconds,
             Data = new { records = r.Rows },
             Technical = client.Calls,
-            Reason = r.Code == -1 ? "login-failed" : null
+            Reason = r.Code == ReturnCodes.LoginFailed ? "login-failed" : null
         };
     }
 
@@ -387,7 +387,7 @@ public static class MessengerService
                 $"SOAP operation answered (HTTP {client.Calls[0].HttpStatus}).", swHttp.ElapsedMilliseconds));
             // Only -1 is treated as rejected credentials. Any other code means the login worked,
             // whatever the call's own outcome.
-            if (r.Code == -1)
+            if (r.Code == ReturnCodes.LoginFailed)
             {
                 stages.Add(new ConnectionStage("authentication", "failed",
                     Trimmed(r.ErrorMessage) ?? ReturnCodes.Describe(r.Code)!, 0));
