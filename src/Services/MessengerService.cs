@@ -244,7 +244,7 @@ public static class MessengerService
         var zip = ZipReader.LooksLikeZip(name, d.File);
         // The raw bytes are returned for download, and the unpacked first entry is used for
         // inspection.
-        var inner = zip ? ZipReader.FirstEntry(d.File, limits.MaxUnzippedBytes).Item2 : d.File;
+        var inner = zip ? ZipReader.FirstEntry(d.File, limits.MaxUnzippedBytes).Bytes : d.File;
         return (name, d.File, zip, inner, d.Code);
     }
 
