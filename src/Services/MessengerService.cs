@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using ECMessenger.Core.Models;
 using ECMessenger.Core.Soap;
 using ECMessenger.Core.Xml;
@@ -86,7 +87,7 @@ public static class MessengerService
         ClientLimits limits,
         CancellationToken ct)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var result = await client.UploadTransactionAsync(bytes, info.FileName, ct);
         return ValidatedFile("UploadTransaction", result, info, client, limits, watch);
     }
@@ -99,7 +100,7 @@ public static class MessengerService
         ClientLimits limits,
         CancellationToken ct)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var result = await client.ClaimCheckerAsync(xml, fileName, ct);
         return ValidatedFile("ClaimChecker", result, info, client, limits, watch);
     }
@@ -110,7 +111,7 @@ public static class MessengerService
         UploadFileInfo info,
         ShafafiyaClient client,
         ClientLimits limits,
-        System.Diagnostics.Stopwatch watch)
+        Stopwatch watch)
     {
         // Ok is derived from this status, so any code whose status is not "error" counts as a
         // success even when a report comes back with it.
@@ -157,7 +158,7 @@ public static class MessengerService
         ValidSearch search,
         CancellationToken ct)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var files = new List<TransactionFile>();
         var truncated = new List<int>();
         int? lastCode = null;
@@ -265,7 +266,7 @@ public static class MessengerService
     public static async Task<OperationResult> MarkDownloadedAsync(
         ShafafiyaClient client, string fileId, CancellationToken ct)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var r = await client.SetTransactionDownloadedAsync(fileId, ct);
         return new OperationResult
         {
@@ -283,7 +284,7 @@ public static class MessengerService
     public static async Task<OperationResult> ViewAsync(
         ShafafiyaClient client, string fileId, string? displayName, ClientLimits limits, CancellationToken ct)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var d = await DownloadRawAsync(client, fileId, limits, ct);
         var data = TransactionSummary.Summarize(d.Inner, displayName ?? d.FileName);
         if (data is null)
@@ -320,7 +321,7 @@ public static class MessengerService
     public static async Task<OperationResult> ReconcileAsync(
         ShafafiyaClient client, string name, string date, CancellationToken ct)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var r = await client.GetClaimCountReconciliationAsync(name, date, ct);
         var ok = r.Code >= 0;
         return new OperationResult
@@ -340,7 +341,7 @@ public static class MessengerService
 
     /// <summary>Tests a service without submitting anything: the WSDL first, then a credential check.</summary>
     public static async Task<OperationResult> TestConnectionAsync(
-        System.Net.Http.HttpClient http,
+        HttpClient http,
         string endpointId,
         Uri endpoint,
         string label,
@@ -349,7 +350,7 @@ public static class MessengerService
         ClientLimits limits,
         CancellationToken ct)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         // The endpoint stage always passes. It only echoes the address without its query string so
         // the user can see which service was tested.
         var stages = new List<ConnectionStage>
@@ -357,7 +358,7 @@ public static class MessengerService
             new("endpoint", "ok", $"{label}: {endpoint.GetLeftPart(UriPartial.Path)}", 0)
         };
 
-        var swHttp = System.Diagnostics.Stopwatch.StartNew();
+        var swHttp = Stopwatch.StartNew();
         // Without both credentials and a License ID, only the WSDL fetch is tried and
         // authentication is reported as skipped.
         if (credentials is null || licenseId is null)
