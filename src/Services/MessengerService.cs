@@ -254,13 +254,13 @@ public static class MessengerService
     {
         var d = await DownloadRawAsync(client, fileId, limits, ct);
         var text = SafeXml.Decode(d.Inner);
-        // A plain text search, with no XML parsing, flags the file as legacy when it holds either
-        // marker.
-        bool legacy = text.Contains("Remittance.Advice") || text.Contains("Prior.Authorization");
+        // A plain text search, with no XML parsing, flags the file as eligible to mark downloaded
+        // when it holds either marker.
+        bool eligibleToMark = text.Contains("Remittance.Advice") || text.Contains("Prior.Authorization");
         return new FetchedFile(
             d.FileName, d.Raw,
             d.IsZip ? "application/x-zip-compressed" : "application/xml",
-            legacy, d.Code);
+            eligibleToMark, d.Code);
     }
 
     public static async Task<OperationResult> MarkDownloadedAsync(
