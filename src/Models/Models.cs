@@ -1,4 +1,4 @@
-namespace ECMessenger.Core.Models ;
+namespace ECMessenger.Core.Models;
 
 /// <summary>
 /// Holds metadata about an uploaded file.
